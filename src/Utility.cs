@@ -1,0 +1,7 @@
+namespace BL.Utility
+{
+    public enum PACType
+    {
+        Portable
+    }
+}
