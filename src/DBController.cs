@@ -27,6 +27,7 @@ namespace DB.Service
 
         public IDataProvider InitDataProvider(IDataAccessHost dataAccessHost)
         {
+            dp = XMLDBService.Instance(dataAccessHost.CurrentPac);
             return dp;
         }
 
@@ -606,8 +607,7 @@ namespace DB.Service
 
 		public List<DBNode> GetRadioListDBNode()
 		{
-			RetriveRecords("Radios", "radio");
-			return null;
+			return RetriveRecords("Radios", "radio").ChildNodesList;
 		}
 
 		private static DBField GetAFieldFromRecord(DBNode RadioIndentityRecord, string FieldName)
