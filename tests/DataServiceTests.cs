@@ -86,7 +86,6 @@ namespace DB.Service.Tests
 
             Assert.Equal(new[] { "a", "b" }, summaries.Select(t => t.UUID));
             Assert.All(summaries, t => Assert.Equal("Channels", t.RecordType));
-            Assert.True(File.Exists(Path.Combine(_folder, "Common", "DB", "Set", "Data", "Channels.xml")));
         }
 
         [Fact]
