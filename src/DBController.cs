@@ -296,12 +296,15 @@ namespace DB.Service
         {
             DBNode node = RetriveRecords(featureName, uiType);
 
-            // Only the first incoming record's UUID is used to replace a stored record. All
-            // incoming records are appended, so other UUIDs already stored will be duplicated.
-            var item = node.ChildNodesList.FirstOrDefault(t => t is Record && (t as Record).UUID == (rootNode.ChildNodesList[0] as Record).UUID);
-            if(item != null)
+            // A stored record with an incoming record's UUID is replaced by it. All incoming
+            // records are appended.
+            foreach (var record in rootNode.ChildNodesList)
             {
-                node.ChildNodesList.Remove(item);
+                var item = node.ChildNodesList.FirstOrDefault(t => t is Record && (t as Record).UUID == (record as Record).UUID);
+                if(item != null)
+                {
+                    node.ChildNodesList.Remove(item);
+                }
             }
 
             node.ChildNodesList.AddRange(rootNode.ChildNodesList);
@@ -372,6 +375,10 @@ namespace DB.Service
 
             //Read the target refSetNode
             var targetRefSet = parentRecord.ChildNodesList[0].ChildNodesList.FirstOrDefault(t => t.Name == setName);
+            if (targetRefSet == null)
+            {
+                return new DBNode(setName);
+            }
             var setUUIDList = new List<string>();
             foreach(var refNode in targetRefSet.ChildNodesList)
             {
@@ -401,8 +408,8 @@ namespace DB.Service
 				{
 					if ((dbNode.ChildNodesList[i] as Record).UUID == (node.ChildNodesList[0] as Record).UUID)
 					{
-						// The stored record's non-Field children are copied over the incoming
-						// record's children at the same positions. This keeps the stored reference
+						// The stored record's non-Field children are copied, in order, over the
+						// incoming record's first children. This keeps the stored reference
 						// sets, so an update never changes links; those change only through
 						// relationshipChanges. It assumes the incoming record lists those children
 						// first and has at least as many of them.
@@ -411,7 +418,7 @@ namespace DB.Service
 						{
 							if (!(subDbNode is Field))
 							{
-								node.ChildNodesList[0].ChildNodesList[subRefCount] = dbNode.ChildNodesList[i].ChildNodesList[subRefCount];
+								node.ChildNodesList[0].ChildNodesList[subRefCount] = subDbNode;
 								subRefCount++;
 							}
 						}

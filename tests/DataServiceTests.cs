@@ -148,11 +148,12 @@ namespace DB.Service.Tests
         {
             var links = new RefSet { Name = "Channels" };
             links.ChildNodesList.Add(new RefRecord { RefUUID = "b" });
-            Add("Configs", "config", NewRecord("c1", links));
+            Add("Configs", "config", NewRecord("c1", links), NewRecord("c2"));
             Add("Channels", "set", NewRecord("a"), NewRecord("b"));
 
             Assert.Equal(new[] { "b" }, UUIDs(_provider.RetrieveRecordsFromOneSet("Channels", "Configs", "c1").ChildNodesList));
             Assert.Equal(new[] { "b" }, _provider.GetSummaryFormSetBySlaveUuid("Channels", "Configs", "c1").Select(t => t.UUID));
+            Assert.Empty(_provider.GetSummaryFormSetBySlaveUuid("Channels", "Configs", "c2"));
         }
 
         [Fact]
