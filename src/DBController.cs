@@ -102,7 +102,7 @@ namespace DB.Service
             {
                 if (_radios.Count == 0)
                 {
-                    RetriveRadios();
+                    RetrieveRadios();
                 }
                 return _radios;
             }
@@ -118,7 +118,7 @@ namespace DB.Service
             {
                 if (_sets.Count == 0)
                 {
-                    RetreiveSets();
+                    RetrieveSets();
                 }
                 return _sets;
             }
@@ -126,7 +126,7 @@ namespace DB.Service
 
 		public string RetreiveFeatureFullPath(string featureName, string uiType, bool isStructurePath = true)
 		{
-			string text = isStructurePath ? "Data" : string.Empty;
+			string subFolder = isStructurePath ? "Data" : string.Empty;
 			string result = null;
 			if (uiType.ToUpperInvariant() == "set".ToUpperInvariant())
 			{
@@ -135,16 +135,16 @@ namespace DB.Service
 				// resolves under this PAC's Set folder.
 				if (string.IsNullOrEmpty(RFHandlerFactory.Instance().GetRepositoryManager(_curPac).GetManifest(GlobalConst.GetMetaDataType(featureName)).FirstOrDefault((string t) => t.Contains("." + featureName + "."))))
 				{
-					result = CombineWithinFolder(DBCommonSetFileFullPath, text, featureName + ".xml");
+					result = CombineWithinFolder(DBCommonSetFileFullPath, subFolder, featureName + ".xml");
 				}
 				else
 				{
-					result = CombineWithinFolder(DBSetFileFullPath, text, featureName + ".xml");
+					result = CombineWithinFolder(DBSetFileFullPath, subFolder, featureName + ".xml");
 				}
 			}
 			else if (uiType.ToUpperInvariant() == "config".ToUpperInvariant())
 			{
-				result = CombineWithinFolder(DBConfigFileFullPath, text, featureName + ".xml");
+				result = CombineWithinFolder(DBConfigFileFullPath, subFolder, featureName + ".xml");
 			}
 			else if (uiType.ToUpperInvariant() == "radio".ToUpperInvariant())
 			{
@@ -152,18 +152,18 @@ namespace DB.Service
                 // returns null, which callers treat as a missing file.
                 if (featureName == "Radios")
                 {
-                    result = Path.Combine(DBRadioFileFullPath, text, "Radios.xml");
+                    result = Path.Combine(DBRadioFileFullPath, subFolder, "Radios.xml");
                 }
                 else if (featureName == "Configuration")
                 {
                     // "Configuration" maps to the Config folder's Configs.xml, not the Radio
                     // folder.
-                    result = Path.Combine(DBConfigFileFullPath, text, "Configs.xml");
+                    result = Path.Combine(DBConfigFileFullPath, subFolder, "Configs.xml");
                 }
 			}
             else if (uiType.ToUpperInvariant() == "SetOfRadio".ToUpperInvariant())
             {
-                result = CombineWithinFolder(DBSetOfRadioFileFullPath, text, featureName + ".xml");
+                result = CombineWithinFolder(DBSetOfRadioFileFullPath, subFolder, featureName + ".xml");
             }
             // An unknown uiType also returns null. uiType must not be null, because
             // ToUpperInvariant is called on it.
@@ -184,7 +184,7 @@ namespace DB.Service
 			return result;
 		}
 
-		private System.Collections.Generic.IList<string> RetreiveSets()
+		private System.Collections.Generic.IList<string> RetrieveSets()
 		{
 			string[] files = Directory.GetFiles(DBSetFileFullPath, "*.xml", SearchOption.AllDirectories);
 			string[] array = files;
@@ -201,7 +201,7 @@ namespace DB.Service
 			return _sets;
 		}
 
-		private System.Collections.Generic.IList<string> RetriveRadios()
+		private System.Collections.Generic.IList<string> RetrieveRadios()
 		{
 			string[] files = Directory.GetFiles(DBRadioFileFullPath, "*.xml", SearchOption.AllDirectories);
 			string[] array = files;
@@ -617,17 +617,17 @@ namespace DB.Service
 			return RetriveRecords("Radios", "radio").ChildNodesList;
 		}
 
-		private static DBField GetAFieldFromRecord(DBNode RadioIndentityRecord, string FieldName)
+		private static DBField GetAFieldFromRecord(DBNode record, string fieldName)
 		{
-			return RadioIndentityRecord.ChildNodesList.FirstOrDefault(s => s is DBField && s.Name == FieldName) as DBField;
+			return record.ChildNodesList.FirstOrDefault(s => s is DBField && s.Name == fieldName) as DBField;
 		}
 
         public List<SetSummary> GetSummaryFormSetBySlaveUuid(string setName, string parentSetName, string recordUuid)
         {
             // The uiType of setName is passed as the target's uiType. The parent's uiType is
             // looked up separately from parentSetName.
-            var parentUiTpe = GlobalConst.GetUiType(setName);
-            var records = RetrieveRecordsFromOneSet(setName, parentSetName, recordUuid, parentUiTpe);
+            var uiType = GlobalConst.GetUiType(setName);
+            var records = RetrieveRecordsFromOneSet(setName, parentSetName, recordUuid, uiType);
             var list = new List<SetSummary>();
 
             foreach (var childNode in records.ChildNodesList)
