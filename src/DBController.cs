@@ -133,7 +133,7 @@ namespace DB.Service
 				// A set feature whose name, wrapped in dots, appears in no manifest entry for its
 				// metadata type resolves under the common repository's Set folder. Otherwise it
 				// resolves under this PAC's Set folder.
-				if (string.IsNullOrEmpty(RFHandlerFactory.Instance().GetRepositoryManager(_curPac).GetManifest(GlobalConst.GetMetaDataType(featureName)).FirstOrDefault((string t) => t.Contains("." + featureName + "."))))
+				if (string.IsNullOrEmpty(RFHandlerFactory.Instance().GetRepositoryManager(_curPac).GetManifest(GlobalConst.GetMetaDataType(featureName)).FirstOrDefault(t => t.Contains("." + featureName + "."))))
 				{
 					result = CombineWithinFolder(DBCommonSetFileFullPath, subFolder, featureName + ".xml");
 				}
@@ -184,11 +184,9 @@ namespace DB.Service
 			return result;
 		}
 
-		private System.Collections.Generic.IList<string> RetrieveSets()
+		private IList<string> RetrieveSets()
 		{
-			string[] files = Directory.GetFiles(DBSetFileFullPath, "*.xml", SearchOption.AllDirectories);
-			string[] array = files;
-			foreach (string fullPath in array)
+			foreach (var fullPath in Directory.GetFiles(DBSetFileFullPath, "*.xml", SearchOption.AllDirectories))
 			{
 				FileInfo fileInfo = new FileInfo(fullPath);
 				// Names come from all subfolders, so equal file names in different folders appear
@@ -201,11 +199,9 @@ namespace DB.Service
 			return _sets;
 		}
 
-		private System.Collections.Generic.IList<string> RetrieveRadios()
+		private IList<string> RetrieveRadios()
 		{
-			string[] files = Directory.GetFiles(DBRadioFileFullPath, "*.xml", SearchOption.AllDirectories);
-			string[] array = files;
-			foreach (string fullPath in array)
+			foreach (var fullPath in Directory.GetFiles(DBRadioFileFullPath, "*.xml", SearchOption.AllDirectories))
 			{
 				FileInfo fileInfo = new FileInfo(fullPath);
 				_radios.Add(fileInfo.Name.Replace(".xml", ""));
@@ -315,8 +311,7 @@ namespace DB.Service
 
 		public static XMLDBService Instance(PACType curPac)
 		{
-			var s = new XMLDBService(curPac);
-			return s;
+			return new XMLDBService(curPac);
 		}
 
         private DBNode RetrieveRecordsFromOneSet(string setName, IList<string> uuidList, string uiType = "set", bool isDeepLoad = false)
@@ -346,7 +341,7 @@ namespace DB.Service
         }
 
 		#region Record Ref
-		public System.Collections.Generic.Dictionary<string, List<ReferenceMap>> RetrieveRecordReferedBy(List<string> uuidList, string uiType)
+		public Dictionary<string, List<ReferenceMap>> RetrieveRecordReferedBy(List<string> uuidList, string uiType)
 		{
 			var result = new Dictionary<string, List<ReferenceMap>>();
 
@@ -548,7 +543,7 @@ namespace DB.Service
 				foreach (var sn in uuidList)
 				{
 					var node = RetriveRecords(setName, uiType).ChildNodesList[0];
-					(GetAFieldFromRecord(node, "RadInfoGeneralSerialNumber_A9122")).Value = sn;
+					GetAFieldFromRecord(node, "RadInfoGeneralSerialNumber_A9122").Value = sn;
 					(node as Record).UUID = sn;
 					node.Name = sn;
 					result.ChildNodesList.Add(node);
